@@ -144,7 +144,7 @@ namespace DreamStarter.Core
             }
         }
 
-        private static string GetCurrentExecutablePath()
+        internal static string GetCurrentExecutablePath()
         {
             using (var process = Process.GetCurrentProcess())
                 return process.MainModule.FileName;

@@ -12,5 +12,14 @@ namespace DreamStarter.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://update.example/starter/config.json")]
+        public string ConfigUrl {
+            get {
+                return ((string)(this["ConfigUrl"]));
+            }
+        }
     }
 }

@@ -30,6 +30,7 @@ namespace DreamStarter.UI
         public MainWindow()
         {
             InitializeComponent();
+            ApplyTaskbarIconFromPng("Resources/icon.png");
             this.MouseLeftButtonDown += OnMouseLeftButtonDown;
         }
 
