@@ -21,6 +21,7 @@ namespace DreamStarter.Tests
         private readonly string root = Path.Combine(Path.GetTempPath(), "starter-tests-" + Guid.NewGuid().ToString("N"));
         private readonly string served;
         private readonly string dataDirectory;
+        private readonly string previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         private HttpListener server;
         private readonly List<string> errors = new List<string>();
         private int shutdowns;
@@ -35,6 +36,7 @@ namespace DreamStarter.Tests
         public void Dispose()
         {
             server?.Close();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
             Directory.Delete(root, true);
         }
 
