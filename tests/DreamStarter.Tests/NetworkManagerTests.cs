@@ -51,13 +51,15 @@ namespace DreamStarter.Tests
             Settings.Default["ConfigUrl"] = url + "config.json";
         }
 
-        private void Run()
+        private NetworkManager Run()
         {
-            new NetworkManager((text, isError) =>
+            var manager = new NetworkManager((text, isError) =>
             {
                 if (isError)
                     errors.Add(text);
-            }, () => shutdowns++).StartAsync().Wait();
+            }, () => shutdowns++);
+            manager.StartAsync().Wait();
+            return manager;
         }
 
         private static string[] WaitForLines(string path, int count)
@@ -109,8 +111,9 @@ namespace DreamStarter.Tests
         {
             StartServer(1);
             File.AppendAllText(Path.Combine(served, "launcher.jar"), "tampered");
-            Run();
+            NetworkManager manager = Run();
             Assert.Contains("Контрольная сумма", Assert.Single(errors));
+            Assert.Contains("InvalidDataException", File.ReadAllText(manager.LogFilePath));
             Assert.Equal(0, shutdowns);
             Assert.False(File.Exists(Path.Combine(dataDirectory, "launcher.jar")));
             Assert.False(File.Exists(JavawArgs));
