@@ -12,7 +12,6 @@ using DreamStarter.Core;
 using System.Drawing;
 using Bitmap = System.Drawing.Bitmap;
 using Brush = System.Windows.Media.Brush;
-using BrushConverter = System.Windows.Media.BrushConverter;
 
 namespace DreamStarter.UI
 {
@@ -64,7 +63,7 @@ namespace DreamStarter.UI
             catch (Exception ex)
             {
                 // ErrorLog.Write may return null. ErrorWindow then tries to write the log itself.
-                ShowError("Ошибка: " + ex.Message, DreamStarter.Core.ErrorLog.Write(ex.ToString()));
+                ShowError("Ошибка: " + ex.Message, ErrorLog.Write(ex.ToString()));
             }
         }
 
